@@ -9,7 +9,7 @@ namespace RalbeTor.Notification
     /// Sends to SignalR clients through the NotificationHub context taken from GlobalHost, so it
     /// works outside a hub call.
     /// </summary>
-    public class SignalRNotificationManager : HubNotificationManager
+    public class SignalRNotificationManager : HubNotificationManager, IAutoRegisterable
     {
         /// <summary>
         /// Resolves a session to all its connection ids; a session with several open connections
