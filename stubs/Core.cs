@@ -18,12 +18,14 @@ namespace RalbeTor.Core
 
     public static class DependencyFactory
     {
+        private static readonly Lazy<List<Type>> Registered = new Lazy<List<Type>>(AutoRegistered);
+
         /// <summary>
         /// A new instance of the IAutoRegisterable class that fits T, or of T itself when concrete.
         /// </summary>
         public static T Resolve<T>(bool required = false)
         {
-            var type = typeof(T).IsAbstract ? AutoRegistered().FirstOrDefault(i => typeof(T).IsAssignableFrom(i)) : typeof(T);
+            var type = typeof(T).IsAbstract ? Registered.Value.FirstOrDefault(i => typeof(T).IsAssignableFrom(i)) : typeof(T);
             if (type != null)
             {
                 return (T)Activator.CreateInstance(type);
@@ -36,7 +38,7 @@ namespace RalbeTor.Core
         }
 
         // A web host has loaded every assembly of its bin folder; here those that use this one are.
-        private static IEnumerable<Type> AutoRegistered()
+        private static List<Type> AutoRegistered()
         {
             var core = typeof(IAutoRegisterable).Assembly;
             Func<Assembly, bool> usesCore = i => i == core || i.GetReferencedAssemblies().Any(n => n.FullName == core.FullName);
@@ -45,7 +47,7 @@ namespace RalbeTor.Core
                 Assembly.Load(name);
             }
             return AppDomain.CurrentDomain.GetAssemblies().Where(usesCore).SelectMany(i => i.GetTypes())
-                .Where(i => typeof(IAutoRegisterable).IsAssignableFrom(i) && !i.IsAbstract);
+                .Where(i => typeof(IAutoRegisterable).IsAssignableFrom(i) && !i.IsAbstract).ToList();
         }
     }
 
