@@ -32,7 +32,7 @@ namespace RalbeTor.Notification
                 connection.QueryString = Context.QueryString.ToDictionary(i => i.Key, i => i.Value);
             }
             var request = ConnectionFactory.PopRequest(requestId);
-            request.SetResponse(data);
+            request?.SetResponse(data);
 
         }
 

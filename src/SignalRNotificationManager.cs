@@ -99,18 +99,32 @@ namespace RalbeTor.Notification
             var request = ConnectionFactory.PushRequest(uniqueKey);
             // When a session has several connections, each receives the request under the same
             // key.
-            GetClientsFromSessionId(sessionId).GetValue(eventName, source, uniqueKey, JObject.FromObject(data));
-            // Blocks the calling thread until a reply arrives or the timeout, 120 by default, runs
-            // out.
-            return request.WaitResponse<T>(timeout);
+            try
+            {
+                GetClientsFromSessionId(sessionId).GetValue(eventName, source, uniqueKey, JObject.FromObject(data));
+                // Blocks the calling thread until a reply arrives or the timeout, 120 by default,
+                // runs out.
+                return request.WaitResponse<T>(timeout);
+            }
+            finally
+            {
+                ConnectionFactory.PopRequest(uniqueKey);
+            }
         }
 
         public override T GetValue<T>(string connectionId, string eventName, string source, object data, int timeout = 120)
         {
             var uniqueKey = System.Guid.NewGuid().ToString();
             var request = ConnectionFactory.PushRequest(uniqueKey);
-            GetClientsFromConnectionId(connectionId).GetValue(eventName, source, uniqueKey, JObject.FromObject(data));
-            return request.WaitResponse<T>(timeout);
+            try
+            {
+                GetClientsFromConnectionId(connectionId).GetValue(eventName, source, uniqueKey, JObject.FromObject(data));
+                return request.WaitResponse<T>(timeout);
+            }
+            finally
+            {
+                ConnectionFactory.PopRequest(uniqueKey);
+            }
         }
 
         public override IEnumerable<ConnectionDetail> GetCurrentConnections()

@@ -180,9 +180,6 @@ namespace RalbeTor.Core
         public int GroupId { get; set; }
     }
 
-    /// <summary>
-    /// Stand-in for the web session, which the caller sets.
-    /// </summary>
     public class Session
     {
         public int? UserId { get; set; }

@@ -138,6 +138,7 @@ namespace RalbeTor.Notification.Tests
             Assert.Equal("AskNumber", (string)call.Args[0]);
             client.Invoke("ClientToServer", (string)call.Args[2], 42);
             Assert.Equal(42, await number);
+            client.Invoke("ClientToServer", (string)call.Args[2], 43);
 
             var message = Task.Run(() => _hub.GetValue<NotifyMessage>(client.ConnectionId, "AskMessage", "test", new { Question = 2 }, 10));
             client.Invoke("ClientToServer", (string)TestHost.Next(client).Args[2], new NotifyMessage() { Title = "Answer" });
