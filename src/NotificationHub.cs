@@ -60,7 +60,7 @@ namespace RalbeTor.Notification
 
         public override Task OnDisconnected(bool stopCalled)
         {
-            var connection = ConnectionFactory.CloseConnection(Context.ConnectionId);
+            ConnectionFactory.CloseConnection(Context.ConnectionId);
 
 
             return base.OnDisconnected(stopCalled);

@@ -175,8 +175,7 @@ namespace RalbeTor.Notification
                 }
             }
 
-            var response = new NotificationSeenResponse();
-            return response;
+            return new NotificationSeenResponse();
         }
     }
 }
