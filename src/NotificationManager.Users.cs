@@ -20,14 +20,14 @@ namespace RalbeTor.Notification
                 }));
             }
 
-            if (notification is ISMSNotification)
-                SendSMS(userList, (ISMSNotification)notification);
-            if (notification is IPushNotification)
-                SendPush(userList, (IPushNotification)notification);
-            if (notification is IApplicationNotification)
-                SendApplication(userList, (IApplicationNotification)notification);
-            if (notification is IEmailNotification)
-                SendEmail(userList, (IEmailNotification)notification);
+            if (notification is ISMSNotification smsNotification)
+                SendSMS(userList, smsNotification);
+            if (notification is IPushNotification pushNotification)
+                SendPush(userList, pushNotification);
+            if (notification is IApplicationNotification applicationNotification)
+                SendApplication(userList, applicationNotification);
+            if (notification is IEmailNotification emailNotification)
+                SendEmail(userList, emailNotification);
         }
     }
 }
