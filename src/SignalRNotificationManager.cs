@@ -18,10 +18,10 @@ namespace RalbeTor.Notification
         private dynamic GetClientsFromSessionId(int sessionId)
         {
             var hubContext = GlobalHost.ConnectionManager.GetHubContext<NotificationHub>();
-            var users = ConnectionFactory.GetConnections(sessionId);
+            var connections = ConnectionFactory.GetConnections(sessionId);
             // Clients.Clients takes a list; an empty list reaches no client rather than all of
             // them.
-            return hubContext.Clients.Clients(users.Select(i => i.ConnectionId).ToList());
+            return hubContext.Clients.Clients(connections.Select(i => i.ConnectionId).ToList());
         }
         private dynamic GetClientsFromConnectionId(string connectionId)
         {
