@@ -60,14 +60,14 @@ namespace RalbeTor.Notification
 
         internal static ConnectionDetail CloseConnection(string connectionId)
         {
-            ConnectionDetail tmp;
-            _ConnectedIds.TryRemove(connectionId, out tmp);
+            ConnectionDetail connection;
+            _ConnectedIds.TryRemove(connectionId, out connection);
 
-            if (tmp != null)
+            if (connection != null)
             {
-                tmp.EndDate = DateTimeOffset.Now;
+                connection.EndDate = DateTimeOffset.Now;
             }
-            return tmp;
+            return connection;
         }
 
         internal static GetValueRequest PushRequest(string identifier)
@@ -83,15 +83,15 @@ namespace RalbeTor.Notification
 
         internal static GetValueRequest PopRequest(string identifier)
         {
-            GetValueRequest tmp;
-            _GetValueRequests.TryRemove(identifier, out tmp);
+            GetValueRequest request;
+            _GetValueRequests.TryRemove(identifier, out request);
 
-            if (tmp != null)
+            if (request != null)
             {
-                tmp.PopTime = DateTimeOffset.Now;
+                request.PopTime = DateTimeOffset.Now;
             }
 
-            return tmp;
+            return request;
 
         }
 
